@@ -84,7 +84,7 @@ namespace log2pcap
         public static byte BELTARIX_TYPE_DEBUG = 1;
         
         public static Regex regex = new Regex("^([ .]*[0-9]{1,4}:[0-9]{4}:[0-9]{3}:[0-7]{1} - )|([ .]*[0-9]{4}-[0-9]{2}-[0-9]{2} [0-9]{2}:[0-9]{2}:[0-9]{2}\\.[0-9]{3}:[0-9]{1} - )");
-        public static Regex regexMac = new Regex("(-[0-9a-fA-F]{2}){3}");
+        public static Regex regexMac = new Regex("(-[0-9a-fA-F]{2}){3}", RegexOptions.RightToLeft);
         //2012-10-30 13:00:59.954:1 - CTL PCAP P000115 80C0 80BA B60C T0CDD 01AE UCTL (OK)
         public static Regex regexAscomTime = new Regex("([0-9]{4})-([0-9]{2})-([0-9]{2}) ([0-9]{2}):([0-9]{2}):([0-9]{2})\\.([0-9]{3}):([0-9]{1})");
         
@@ -244,7 +244,7 @@ namespace log2pcap
                     currLine += "\r\n" + nextLine.Remove(0, "      ".Length);
                 }
                 // guaranteed to be just used once
-                else if(nextLine == "" && regex.IsMatch(currLine) && currLine.Substring(regex.Match(currLine).Length, 4) == "PCAP")
+                else if(nextLine == "" && regex.IsMatch(currLine) && currLine.Substring(regex.Match(currLine).Length).StartsWith("PCAP"))
                 {
                     // empty line after a PCAP header is skipped
                 }
@@ -300,7 +300,7 @@ namespace log2pcap
                 {
                     foreach(string packet in tempPackets)
                     {
-                        WritePacket(packet, bWriter);
+                        WritePacket(packet.Insert(0, regex.Match(currLine).Value), bWriter);
                     }
                     
                     if(currLine == "")
