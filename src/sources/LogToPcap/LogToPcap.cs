@@ -79,8 +79,8 @@ namespace log2pcap
         public static uint PCAP_NETWORK = 1;
         
         public static ushort BELTARIX_UDP_PORT = 4;
-        public static ushort AC_DSP_UPD_PORT = 50000;
-        public static ushort AC_DSP5_UPD_PORT = 52000;
+        public static ushort AC_DSP_UDP_PORT = 50000;
+        public static ushort AC_DSP5_UDP_PORT = 52000;
         public static byte BELTARIX_TYPE_DEBUG = 1;
         
         public static Regex regex = new Regex("^([ .]*[0-9]{1,4}:[0-9]{4}:[0-9]{3}:[0-7]{1} - )|([ .]*[0-9]{4}-[0-9]{2}-[0-9]{2} [0-9]{2}:[0-9]{2}:[0-9]{2}\\.[0-9]{3}:[0-9]{1} - )");
@@ -319,15 +319,15 @@ namespace log2pcap
         public static void WritePacket(string packet, BinaryWriter bWriter)
         {
             Match dateMatch = regex.Match(packet);
-            string dsp5MatchStr = packet.Substring(0, dateMatch.Length);
+            string prefix = packet.Substring(0, dateMatch.Length);
             packet = packet.Remove(0, dateMatch.Length);
             if(dateMatch.Success)
             {
                 if(dateMatch.Groups[1].Value != "")
                 {
-                    dsp5MatchStr = dsp5MatchStr.TrimStart(new char[]{'.'});
-                    dsp5MatchStr = dsp5MatchStr.Remove(dsp5MatchStr.Length-3, 3);
-                    string[] tmpTimestamps = dsp5MatchStr.Split(new char[]{':'});
+                    prefix = prefix.TrimStart(new char[]{'.'});
+                    prefix = prefix.Remove(prefix.Length-3, 3);
+                    string[] tmpTimestamps = prefix.Split(new char[]{':'});
                     uint tmpHourMin = (uint)IPAddress.HostToNetworkOrder((int)Convert.ToUInt32(tmpTimestamps[0])*3600 + (int)Convert.ToUInt32(tmpTimestamps[1]));
                     uint tmpUsecSec = (uint)IPAddress.HostToNetworkOrder((int)Convert.ToUInt32(tmpTimestamps[2])*1000 + 125 * (int)Convert.ToUInt32(tmpTimestamps[3]));
                     lastSec = tmpHourMin;
@@ -336,8 +336,8 @@ namespace log2pcap
                 else if(dateMatch.Groups[2].Value != "") // ascom log format. e.g. 2012-10-30 13:00:59.954:1 -
                 {
                     Match tmpMatch = regexAscomTime.Match(dateMatch.Groups[2].Value);
-                    string usingMatch = tmpMatch.Groups[1].Value + "-" + tmpMatch.Groups[2].Value + "-" + tmpMatch.Groups[3].Value + " " + tmpMatch.Groups[4].Value + ":" + tmpMatch.Groups[5].Value + ":" + tmpMatch.Groups[6].Value;
-                    DateTime dt = DateTime.Parse(usingMatch);
+                    string dateStr = tmpMatch.Groups[1].Value + "-" + tmpMatch.Groups[2].Value + "-" + tmpMatch.Groups[3].Value + " " + tmpMatch.Groups[4].Value + ":" + tmpMatch.Groups[5].Value + ":" + tmpMatch.Groups[6].Value;
+                    DateTime dt = DateTime.Parse(dateStr);
                     int tmpHourMin = Date2Timestamp(dt);
                     lastSec = (uint)IPAddress.HostToNetworkOrder(tmpHourMin);
                     int tmpUsecSec = (int)(Convert.ToUInt32(tmpMatch.Groups[7].Value) * 1000 + (125 * Convert.ToUInt32(tmpMatch.Groups[8].Value)));	
@@ -350,12 +350,12 @@ namespace log2pcap
                 if(packet.StartsWith("dsp-rx ") || packet.StartsWith("dsp-tx "))
                 {
                     packet = packet.Remove(0, "dsp-rx ".Length);
-                    port = unchecked((short)AC_DSP_UPD_PORT);
+                    port = unchecked((short)AC_DSP_UDP_PORT);
                 }
                 else
                 {
                     packet = packet.Remove(0, "dsp5-rx ".Length);
-                    port = unchecked((short)AC_DSP5_UPD_PORT);
+                    port = unchecked((short)AC_DSP5_UDP_PORT);
                 }
                 
                 
