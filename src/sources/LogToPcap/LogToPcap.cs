@@ -195,7 +195,7 @@ namespace log2pcap
             ipHeader.tos = 0; //noidea
             /* ipHeader.len has to be set at runtime */
             ipHeader.id = 0; //noidea
-            ipHeader.fragoff = (Int16)IPAddress.HostToNetworkOrder((Int16)(1<<14)); // 14bit don't fragment
+            ipHeader.fragoff = IPAddress.HostToNetworkOrder((Int16)(1<<14)); // 14bit don't fragment
             ipHeader.ttl = 128; //noidea
             ipHeader.proto = 0x11; //UDP
             
@@ -366,17 +366,17 @@ namespace log2pcap
                 }
                     
                 udpHeader.len = (ushort)IPAddress.HostToNetworkOrder((Int16)(packet.Length / 2 + Marshal.SizeOf(udpHeader)));
-                ipHeader.len = (Int16)IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
+                ipHeader.len = IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
                 ipHeader.chksum=0;
                 byte[] ipHeaderBytes = StructToByteArray(ipHeader);
                 ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(ipHeaderBytes));
 
-                pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder((Int32)(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader)));
+                pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader));
                 pHeader.tsSec = lastSec;
                 pHeader.tsUsec = lastUSec;
 						
-                udpHeader.dstPort = (UInt16)IPAddress.HostToNetworkOrder((Int16)port);
-                udpHeader.srcPort = (UInt16)IPAddress.HostToNetworkOrder((Int16)port);
+                udpHeader.dstPort = (UInt16)IPAddress.HostToNetworkOrder(port);
+                udpHeader.srcPort = (UInt16)IPAddress.HostToNetworkOrder(port);
             
                 bWriter.Write(StructToByteArray(pHeader));
                 bWriter.Write(StructToByteArray(ethHeader));
@@ -460,12 +460,12 @@ namespace log2pcap
                         
                         int length = Math.Min(tmpPacket.Length - pos, MAX_DEBUG_LEN - (counter == 1 ? 0 : firstLineBytes.Length));
                         udpHeader.len = (ushort)IPAddress.HostToNetworkOrder((Int16)(1 + length + Marshal.SizeOf(udpHeader) + (counter == 1 ? 0 : firstLineBytes.Length)));
-                        ipHeader.len = (Int16)IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
+                        ipHeader.len = IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
                         ipHeader.chksum=0;
                         byte[] ipHeaderBytes = StructToByteArray(ipHeader);
                         ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(ipHeaderBytes));
 						
-                        pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder((Int32)(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader)));
+                        pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader));
 						
                         bWriter.Write(StructToByteArray(pHeader));
                         bWriter.Write(StructToByteArray(ethHeader));
@@ -485,12 +485,12 @@ namespace log2pcap
                 else // single packet, no need to attach first line again + PART 1 of splitted debug
                 {
                     udpHeader.len = (ushort)IPAddress.HostToNetworkOrder((Int16)(1 + tmpPacket.Length + Marshal.SizeOf(udpHeader)));
-                    ipHeader.len = (Int16)IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
+                    ipHeader.len = IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
                     ipHeader.chksum=0;
                     byte[] ipHeaderBytes = StructToByteArray(ipHeader);
                     ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(ipHeaderBytes));
 					
-                    pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder((Int32)(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader)));
+                    pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader));
                     pHeader.tsSec = lastSec;
                     pHeader.tsUsec = lastUSec;
                     bWriter.Write(StructToByteArray(pHeader));
