@@ -280,8 +280,7 @@ namespace log2pcap
                                 
                                 foreach(string packet in tempPackets)
                                 {
-                                    string tmpPacket = packet.Insert(0, prefix);
-                                    WritePacket(tmpPacket, bWriter);
+                                    WritePacket(packet.Insert(0, prefix), bWriter);
                                 }
                                 // not needed anymore, free memory
                                 tempPackets.Clear();
@@ -328,20 +327,15 @@ namespace log2pcap
                     prefix = prefix.TrimStart(new char[]{'.'});
                     prefix = prefix.Remove(prefix.Length-3, 3);
                     string[] tmpTimestamps = prefix.Split(new char[]{':'});
-                    uint tmpHourMin = (uint)IPAddress.HostToNetworkOrder((int)Convert.ToUInt32(tmpTimestamps[0])*3600 + (int)Convert.ToUInt32(tmpTimestamps[1]));
-                    uint tmpUsecSec = (uint)IPAddress.HostToNetworkOrder((int)Convert.ToUInt32(tmpTimestamps[2])*1000 + 125 * (int)Convert.ToUInt32(tmpTimestamps[3]));
-                    lastSec = tmpHourMin;
-                    lastUSec = tmpUsecSec;
+                    lastSec = (uint)IPAddress.HostToNetworkOrder((int)Convert.ToUInt32(tmpTimestamps[0])*3600 + (int)Convert.ToUInt32(tmpTimestamps[1]));
+                    lastUSec = (uint)IPAddress.HostToNetworkOrder((int)Convert.ToUInt32(tmpTimestamps[2])*1000 + 125 * (int)Convert.ToUInt32(tmpTimestamps[3]));
                 }
                 else if(dateMatch.Groups[2].Value != "") // ascom log format. e.g. 2012-10-30 13:00:59.954:1 -
                 {
                     Match tmpMatch = regexAscomTime.Match(dateMatch.Groups[2].Value);
                     string dateStr = tmpMatch.Groups[1].Value + "-" + tmpMatch.Groups[2].Value + "-" + tmpMatch.Groups[3].Value + " " + tmpMatch.Groups[4].Value + ":" + tmpMatch.Groups[5].Value + ":" + tmpMatch.Groups[6].Value;
-                    DateTime dt = DateTime.Parse(dateStr);
-                    int tmpHourMin = Date2Timestamp(dt);
-                    lastSec = (uint)IPAddress.HostToNetworkOrder(tmpHourMin);
-                    int tmpUsecSec = (int)(Convert.ToUInt32(tmpMatch.Groups[7].Value) * 1000 + (125 * Convert.ToUInt32(tmpMatch.Groups[8].Value)));	
-                    lastUSec = (uint)IPAddress.HostToNetworkOrder(tmpUsecSec);
+                    lastSec = (uint)IPAddress.HostToNetworkOrder(Date2Timestamp(DateTime.Parse(dateStr)));
+                    lastUSec = (uint)IPAddress.HostToNetworkOrder((int)(Convert.ToUInt32(tmpMatch.Groups[7].Value) * 1000 + (125 * Convert.ToUInt32(tmpMatch.Groups[8].Value))));
                 }
             }
             if(packet.StartsWith("dsp-rx ") || packet.StartsWith("dsp-tx ") || packet.StartsWith("dsp5-rx ") || packet.StartsWith("dsp5-tx "))
@@ -368,8 +362,7 @@ namespace log2pcap
                 udpHeader.len = (ushort)IPAddress.HostToNetworkOrder((Int16)(packet.Length / 2 + Marshal.SizeOf(udpHeader)));
                 ipHeader.len = IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
                 ipHeader.chksum=0;
-                byte[] ipHeaderBytes = StructToByteArray(ipHeader);
-                ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(ipHeaderBytes));
+                ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(StructToByteArray(ipHeader)));
 
                 pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader));
                 pHeader.tsSec = lastSec;
@@ -462,8 +455,7 @@ namespace log2pcap
                         udpHeader.len = (ushort)IPAddress.HostToNetworkOrder((Int16)(1 + length + Marshal.SizeOf(udpHeader) + (counter == 1 ? 0 : firstLineBytes.Length)));
                         ipHeader.len = IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
                         ipHeader.chksum=0;
-                        byte[] ipHeaderBytes = StructToByteArray(ipHeader);
-                        ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(ipHeaderBytes));
+                        ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(StructToByteArray(ipHeader)));
 						
                         pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader));
 						
@@ -487,8 +479,7 @@ namespace log2pcap
                     udpHeader.len = (ushort)IPAddress.HostToNetworkOrder((Int16)(1 + tmpPacket.Length + Marshal.SizeOf(udpHeader)));
                     ipHeader.len = IPAddress.HostToNetworkOrder((Int16)(IPAddress.NetworkToHostOrder((Int16)udpHeader.len) + Marshal.SizeOf(ipHeader)));
                     ipHeader.chksum=0;
-                    byte[] ipHeaderBytes = StructToByteArray(ipHeader);
-                    ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(ipHeaderBytes));
+                    ipHeader.chksum = IPAddress.HostToNetworkOrder(ipChecksum(StructToByteArray(ipHeader)));
 					
                     pHeader.origLen = pHeader.inclLen = (uint)IPAddress.HostToNetworkOrder(IPAddress.NetworkToHostOrder(ipHeader.len) + Marshal.SizeOf(ethHeader));
                     pHeader.tsSec = lastSec;
